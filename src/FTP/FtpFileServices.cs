@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using EnterpriseDT.Net.Ftp;
-using EnterpriseDT.Util.Debug;
 using DRAVEVIO.Robotics.Paint.Logging;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -104,6 +103,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                     client.TransferCompleteEx += _ftpClient_TransferCompleteEx;
                     client.LicenseOwner = "YOUR_LICENSE_OWNER";
                     client.LicenseKey = "YOUR_LICENSE_KEY";
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                     client.ControlEncoding = System.Text.Encoding.GetEncoding(1252);
                     client.RemoteHost = _address;
                     // Normalises the root given to the constructor; an empty root stays empty

@@ -6,7 +6,6 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
     using System.Collections.ObjectModel;
     using System.IO;
     using System.Linq;
-    using File = DRAVEVIO.Robotics.Paint.IO.FileServices.File;
     using FileInfo = DRAVEVIO.Robotics.Paint.IO.FileServices.FileInfo;
 
     /// <summary>

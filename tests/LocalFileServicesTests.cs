@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DRAVEVIO.Robotics.Paint.IO.FileServices.Local;
+using Xunit;
+using File = DRAVEVIO.Robotics.Paint.IO.FileServices.File;
+using FileInfo = DRAVEVIO.Robotics.Paint.IO.FileServices.FileInfo;
+
+namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
+{
+    public class LocalFileServicesTests
+    {
+        private readonly string _root = Directory.CreateTempSubdirectory("local-fs").FullName;
+
+        [Fact]
+        public void WritesListsReadsAndDeletesInALocalFolder()
+        {
+            LocalFileServices fs = new LocalFileServices(_root);
+
+            fs.CreateDirectory("sub");
+            Assert.True(File.WriteAllText(fs.CreateFile("sub/a.mod"), "xy"));
+            fs.Put("sub/b.txt", new MemoryStream(Encoding.ASCII.GetBytes("b")));
+
+            Assert.Equal(new[] { "..", "a.mod", "b.txt" }, fs.GetDir("sub").Select(f => f.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "sub/a.mod", "sub/b.txt" }, fs.GetFiles("sub", "").Select(f => f.Path).OrderBy(n => n));
+            Assert.Equal("sub/a.mod", fs.GetFiles("sub", "*.mod").Single().Path);
+            Assert.Equal("sub", fs.GetDirectories("").Single(f => f.Name != "..").Path);
+            Assert.Equal("xy", new StreamReader(fs.Get("sub/a.mod")).ReadToEnd());
+            Assert.Equal(Encoding.ASCII.GetBytes("xy"), fs.GetBytes("sub/a.mod"));
+            Assert.Equal("xy", File.ReadToEnd(fs.GetFile("sub/a.mod").GetReadStream()));
+            Assert.True(fs.FileExists("sub/a.mod"));
+            Assert.True(fs.DirectoryExists("sub"));
+
+            fs.DeleteFile("sub/a.mod");
+            fs.DeleteFile("sub/b.txt");
+            Assert.False(fs.FileExists("sub/a.mod"));
+            Assert.True(fs.DeleteDirectory("sub"));
+            Assert.False(Directory.Exists(Path.Combine(_root, "sub")));
+        }
+
+        [Fact]
+        public void PathLeavingTheRootIsRefused()
+        {
+            LocalFileServices fs = new LocalFileServices(_root);
+
+            Assert.Throws<DirectoryNotFoundException>(() => fs.Get("../secret.txt"));
+            Assert.Throws<DirectoryNotFoundException>(() => fs.Put("../secret.txt", null));
+        }
+
+        [Fact]
+        public void SortedListingPutsDirectoriesFirstThenNamesIgnoringCase()
+        {
+            LocalFileServices fs = new LocalFileServices(_root);
+            fs.CreateDirectory("Zdir");
+            fs.CreateDirectory("cdir");
+            fs.Put("B.txt", null);
+            fs.Put("a.txt", null);
+
+            List<FileInfo> listing = fs.GetDir("").ToList();
+            listing.Sort();
+
+            Assert.Equal(new[] { "..", "cdir", "Zdir", "a.txt", "B.txt" }, listing.Select(f => f.Name));
+        }
+    }
+}
