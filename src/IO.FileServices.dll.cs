@@ -278,7 +278,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
             lock (_lockObject)
             {
                 //Default value
-                string host = "192.168.126.1";
+                string host = Environment.GetEnvironmentVariable("IPS_HOST") ?? "192.168.126.1";
 
                 //Create Ftp first if not already done
                 CreateControllerFileServices(host);

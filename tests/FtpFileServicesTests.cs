@@ -114,6 +114,33 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
         }
 
         [Fact]
+        public void IpsFolderOfTheControllerIsReachedThroughTheFactory()
+        {
+            Directory.CreateDirectory(OnServer("ipsdata/node1"));
+            FileServices ips = FileServicesFactory.CreateIpsFileServices();
+            Assert.Equal("IPS - FTP - ", ips.CommunicationType);
+
+            ips.Put("a.txt", new MemoryStream(Encoding.ASCII.GetBytes("ips")));
+            ips.CreateFile("b.mod");
+            ips.CreateDirectory("sub");
+            Assert.Equal("ips", System.IO.File.ReadAllText(OnServer("ipsdata/node1/a.txt")));
+            Assert.True(System.IO.File.Exists(OnServer("ipsdata/node1/b.mod")));
+            Assert.True(Directory.Exists(OnServer("ipsdata/node1/sub")));
+            Assert.Equal(new[] { "a.txt", "b.mod" }, ips.GetFiles("", "").Select(f => f.Path).OrderBy(n => n));
+            Assert.Equal("sub", ips.GetDirectories("").Single().Path);
+            Assert.Equal("ips", new StreamReader(ips.Get("a.txt")).ReadToEnd());
+            Assert.Equal(Encoding.ASCII.GetBytes("ips"), ips.GetBytes("a.txt"));
+            Assert.Equal("ips", File.ReadToEnd(ips.GetFile("a.txt").GetReadStream()));
+            Assert.True(ips.FileExists("a.txt"));
+            Assert.True(ips.DirectoryExists("sub"));
+
+            ips.DeleteFile("a.txt");
+            Assert.True(ips.DeleteDirectory("sub"));
+            Assert.False(System.IO.File.Exists(OnServer("ipsdata/node1/a.txt")));
+            Assert.False(Directory.Exists(OnServer("ipsdata/node1/sub")));
+        }
+
+        [Fact]
         public void PathLeavingTheRootIsRefused()
         {
             Assert.Throws<DirectoryNotFoundException>(() => _fs.GetDir("../etc"));
