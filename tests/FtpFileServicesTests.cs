@@ -32,8 +32,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             _fs.Put("files/a.mod", new MemoryStream(Encoding.ASCII.GetBytes("MODULE a")));
             File created = _fs.CreateFile("files/b.txt");
             Assert.True(File.WriteAllText(created, "hello"));
-            Assert.Equal("hello", System.IO.File.ReadAllText(OnServer("files/b.txt")));
-            Assert.Equal(5, created.Size);
+            Assert.True(File.WriteAllText(created, "hi"));
+            Assert.Equal("hi", System.IO.File.ReadAllText(OnServer("files/b.txt")));
+            Assert.Equal(2, created.Size);
             DateTime stamp = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
             System.IO.File.SetLastWriteTimeUtc(OnServer("files/b.txt"), stamp);
             Assert.Equal(stamp, created.LastModified);
@@ -55,8 +56,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
         [Fact]
         public void CreatesFindsAndDeletesControllerDirectories()
         {
-            _fs.CreateDirectory("dirs");
-            _fs.CreateDirectory("dirs/inner");
+            Assert.Equal("dirs", _fs.CreateDirectory("dirs").Name);
+            FileInfo inner = _fs.CreateDirectory("dirs/inner");
+            Assert.True(inner.IsDirectory);
+            Assert.Equal("dirs/inner", inner.Path);
+            Assert.Equal("dirs/inner", _fs.GetDirectory("dirs/inner").Path);
+            Assert.Null(_fs.GetDirectory("dirs/none"));
             _fs.Put("dirs/x.txt", null);
             _fs.Put("dirs/inner/y.txt", null);
             Assert.True(System.IO.File.Exists(OnServer("dirs/inner/y.txt")));
@@ -133,6 +138,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.Equal("ips", File.ReadToEnd(ips.GetFile("a.txt").GetReadStream()));
             Assert.True(ips.FileExists("a.txt"));
             Assert.True(ips.DirectoryExists("sub"));
+            Assert.Equal("sub", ips.GetDirectory("sub").Path);
 
             ips.DeleteFile("a.txt");
             Assert.True(ips.DeleteDirectory("sub"));

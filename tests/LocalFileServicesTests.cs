@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using DRAVEVIO.Robotics.Paint.IO.FileServices.Local;
 using Xunit;
-using File = DRAVEVIO.Robotics.Paint.IO.FileServices.File;
-using FileInfo = DRAVEVIO.Robotics.Paint.IO.FileServices.FileInfo;
 
 namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
 {
@@ -18,8 +16,14 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
         {
             LocalFileServices fs = new LocalFileServices(_root);
 
-            fs.CreateDirectory("sub");
-            Assert.True(File.WriteAllText(fs.CreateFile("sub/a.mod"), "xy"));
+            FileInfo created = fs.CreateDirectory("sub");
+            Assert.True(created.IsDirectory);
+            Assert.Equal("sub", created.Name);
+            Assert.Equal("sub", fs.GetDirectory("sub").Path);
+            Assert.Null(fs.GetDirectory("missing"));
+            Assert.True(File.WriteAllText(fs.CreateFile("sub/a.mod"), "abcdef"));
+            Assert.True(File.WriteAllText(fs.GetFile("sub/a.mod"), "xy"));
+            Assert.Equal("xy", System.IO.File.ReadAllText(Path.Combine(_root, "sub", "a.mod")));
             fs.Put("sub/b.txt", new MemoryStream(Encoding.ASCII.GetBytes("b")));
 
             Assert.Equal(new[] { "..", "a.mod", "b.txt" }, fs.GetDir("sub").Select(f => f.Name).OrderBy(n => n));

@@ -571,10 +571,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         /// <returns></returns>
         public override FileInfo GetDirectory(string path)
         {
-            ICollection<FileInfo> repdir = GetDir(path);
+            ICollection<FileInfo> repdir = GetDir(Path.GetDirectoryName(path));
 
-            // Exact string match on Path. The entry is only found if the listing of this path
-            // contains an entry with that same path.
+            // Exact string match on Path, in the listing of the parent directory.
             return repdir.Where(x => x.IsDirectory && x.Path == path).FirstOrDefault();
         }
 
@@ -660,8 +659,6 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                         FtpClient.MkDir(GetFTPFullPath(path));
                     }
 
-                    // Lists the new path itself and searches for it there, so the result may be
-                    // null.
                     return GetDirectory(path);
                 }
                 catch (Exception ex)

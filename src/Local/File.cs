@@ -55,9 +55,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
         {
             if (System.IO.File.Exists(Path))
             {
-                // Opening an existing file does not truncate it, so writing fewer bytes than it
-                // holds leaves old data at the end.
-                return new FileStream(Path, FileMode.Open, FileAccess.Write);
+                return new FileStream(Path, FileMode.Truncate, FileAccess.Write);
             }
             else
             {

@@ -140,7 +140,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
 
         public override FileInfo GetDirectory(string path)
         {
-            IEnumerable<FileInfo> source = this.GetDir(path);
+            IEnumerable<FileInfo> source = this.GetDir(Path.GetDirectoryName(path));
             Func<FileInfo, bool> predicate = x => x.IsDirectory && (x.Path == path);
             return source.Where<FileInfo>(predicate).FirstOrDefault<FileInfo>();
         }
