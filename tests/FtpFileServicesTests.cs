@@ -43,10 +43,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.Equal(new[] { "files/a.mod", "files/b.txt" }, _fs.GetFiles("files", "").Select(f => f.Path).OrderBy(n => n));
             Assert.Equal("files/a.mod", _fs.GetFiles("files", "*.MOD").Single().Path);
             Assert.Equal("files/sub", _fs.GetDirectories("files").Single().Path);
-            Assert.Equal("MODULE a", new StreamReader(_fs.Get("files/a.mod")).ReadToEnd());
-            Assert.Equal(Encoding.ASCII.GetBytes("MODULE a"), _fs.GetBytes("files/a.mod"));
-            Assert.Equal("MODULE a", File.ReadToEnd(_fs.GetFile("files/a.mod").GetReadStream()));
-            Assert.True(_fs.FileExists("files/a.mod"));
+            LocalFileServicesTests.AssertReadsBack(_fs, "files/a.mod", "MODULE a");
             Assert.False(_fs.FileExists("files/none.mod"));
 
             _fs.DeleteFile("files/a.mod");
@@ -133,10 +130,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.True(Directory.Exists(OnServer("ipsdata/node1/sub")));
             Assert.Equal(new[] { "a.txt", "b.mod" }, ips.GetFiles("", "").Select(f => f.Path).OrderBy(n => n));
             Assert.Equal("sub", ips.GetDirectories("").Single().Path);
-            Assert.Equal("ips", new StreamReader(ips.Get("a.txt")).ReadToEnd());
-            Assert.Equal(Encoding.ASCII.GetBytes("ips"), ips.GetBytes("a.txt"));
-            Assert.Equal("ips", File.ReadToEnd(ips.GetFile("a.txt").GetReadStream()));
-            Assert.True(ips.FileExists("a.txt"));
+            LocalFileServicesTests.AssertReadsBack(ips, "a.txt", "ips");
             Assert.True(ips.DirectoryExists("sub"));
             Assert.Equal("sub", ips.GetDirectory("sub").Path);
 

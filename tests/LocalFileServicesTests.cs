@@ -30,10 +30,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.Equal(new[] { "sub/a.mod", "sub/b.txt" }, fs.GetFiles("sub", "").Select(f => f.Path).OrderBy(n => n));
             Assert.Equal("sub/a.mod", fs.GetFiles("sub", "*.mod").Single().Path);
             Assert.Equal("sub", fs.GetDirectories("").Single(f => f.Name != "..").Path);
-            Assert.Equal("xy", new StreamReader(fs.Get("sub/a.mod")).ReadToEnd());
-            Assert.Equal(Encoding.ASCII.GetBytes("xy"), fs.GetBytes("sub/a.mod"));
-            Assert.Equal("xy", File.ReadToEnd(fs.GetFile("sub/a.mod").GetReadStream()));
-            Assert.True(fs.FileExists("sub/a.mod"));
+            AssertReadsBack(fs, "sub/a.mod", "xy");
             Assert.True(fs.DirectoryExists("sub"));
 
             fs.DeleteFile("sub/a.mod");
@@ -41,6 +38,17 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.False(fs.FileExists("sub/a.mod"));
             Assert.True(fs.DeleteDirectory("sub"));
             Assert.False(Directory.Exists(Path.Combine(_root, "sub")));
+        }
+
+        /// <summary>
+        /// Reads a file back through Get, GetBytes and GetFile.
+        /// </summary>
+        internal static void AssertReadsBack(FileServices fs, string path, string text)
+        {
+            Assert.Equal(text, new StreamReader(fs.Get(path)).ReadToEnd());
+            Assert.Equal(Encoding.ASCII.GetBytes(text), fs.GetBytes(path));
+            Assert.Equal(text, File.ReadToEnd(fs.GetFile(path).GetReadStream()));
+            Assert.True(fs.FileExists(path));
         }
 
         [Fact]
