@@ -101,19 +101,16 @@ namespace EnterpriseDT.Net.Ftp
 
         public string RemoteHost
         {
-            get { return _client.Host; }
             set { _client.Host = value; }
         }
 
         public Encoding ControlEncoding
         {
-            get { return _client.Encoding; }
             set { _client.Encoding = value; }
         }
 
         public FTPTransferType TransferType
         {
-            get { return _client.Config.DownloadDataType == FtpDataType.Binary ? FTPTransferType.BINARY : FTPTransferType.ASCII; }
             set
             {
                 FtpDataType type = value == FTPTransferType.BINARY ? FtpDataType.Binary : FtpDataType.ASCII;

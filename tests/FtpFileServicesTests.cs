@@ -102,8 +102,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
         public void IdleConnectionIsQuitAndNewCredentialsTakeEffectAtTheNextLogin()
         {
             FtpFileServices ftp = (FtpFileServices)_fs;
-            _fs.GetDir("");
-            Assert.True(ftp.Connected);
+            for (int second = 0; second < 7; second++)
+            {
+                _fs.GetDir("");
+                Thread.Sleep(1000);
+                Assert.True(ftp.Connected);
+            }
             Assert.True(ControllerFtpFixture.Wait(() => !ftp.Connected, 10));
             _fs.GetDir("");
             Assert.True(ftp.Connected);
