@@ -97,9 +97,8 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
 
         public override int GetHashCode()
         {
-            // Uses the object's reference hash, so two equal FileInfo values can hash differently
-            // in a dictionary or set.
-            return base.GetHashCode();
+            // Hashes FullPath, the value Equals compares.
+            return this.FullPath.GetHashCode();
         }
 
         public override string ToString()

@@ -20,6 +20,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.True(created.IsDirectory);
             Assert.Equal("sub", created.Name);
             Assert.Equal("sub", fs.GetDirectory("sub").Path);
+            Assert.Single(new HashSet<FileInfo> { created, fs.GetDirectory("sub") });
             Assert.Null(fs.GetDirectory("missing"));
             Assert.True(File.WriteAllText(fs.CreateFile("sub/a.mod"), "abcdef"));
             Assert.True(File.WriteAllText(fs.GetFile("sub/a.mod"), "xy"));
@@ -31,6 +32,10 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Tests
             Assert.Equal("sub/a.mod", fs.GetFiles("sub", "*.mod").Single().Path);
             Assert.Equal("sub", fs.GetDirectories("").Single(f => f.Name != "..").Path);
             AssertReadsBack(fs, "sub/a.mod", "xy");
+            using (new FileStream(Path.Combine(_root, "sub", "a.mod"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+            {
+                Assert.Equal(Encoding.ASCII.GetBytes("xy"), fs.GetBytes("sub/a.mod"));
+            }
             Assert.True(fs.DirectoryExists("sub"));
 
             fs.DeleteFile("sub/a.mod");

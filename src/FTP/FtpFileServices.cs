@@ -92,28 +92,31 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         {
             get
             {
-                // Setup runs only on the first access. Two threads that both see IsValueCreated as
-                // false can both run it and attach the handlers twice.
-                if (!_ftpClient.IsValueCreated)
+                // Setup runs only on the first access; the lock keeps a second thread from
+                // running it again.
+                lock (_ftpClient)
                 {
-                    FTPClient client = _ftpClient.Value;
-                    client.CommandSent += _ftpClient_CommandSent;
-                    client.BytesTransferred += _ftpClient_BytesTransferred;
-                    client.ReplyReceived += _ftpClient_ReplyReceived;
-                    client.TransferCompleteEx += _ftpClient_TransferCompleteEx;
-                    client.LicenseOwner = "YOUR_LICENSE_OWNER";
-                    client.LicenseKey = "YOUR_LICENSE_KEY";
-                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                    client.ControlEncoding = System.Text.Encoding.GetEncoding(1252);
-                    client.RemoteHost = _address;
-                    // Normalises the root given to the constructor; an empty root stays empty
-                    // until Connect replaces it with the server's working directory.
-                    SetFTPRoot(_root);
-                    _statusEngine = new StatusEngine(this);
+                    if (!_ftpClient.IsValueCreated)
+                    {
+                        FTPClient client = _ftpClient.Value;
+                        client.CommandSent += _ftpClient_CommandSent;
+                        client.BytesTransferred += _ftpClient_BytesTransferred;
+                        client.ReplyReceived += _ftpClient_ReplyReceived;
+                        client.TransferCompleteEx += _ftpClient_TransferCompleteEx;
+                        client.LicenseOwner = "YOUR_LICENSE_OWNER";
+                        client.LicenseKey = "YOUR_LICENSE_KEY";
+                        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                        client.ControlEncoding = System.Text.Encoding.GetEncoding(1252);
+                        client.RemoteHost = _address;
+                        // Normalises the root given to the constructor; an empty root stays empty
+                        // until Connect replaces it with the server's working directory.
+                        SetFTPRoot(_root);
+                        _statusEngine = new StatusEngine(this);
 
-                    // Period -1 makes this a single shot; IdleCheckTimer re-arms it after each
-                    // check.
-                    _timer = new Timer(IdleCheckTimer, null, IDLECHECK_INTERVALL, -1);
+                        // Period -1 makes this a single shot; IdleCheckTimer re-arms it after each
+                        // check.
+                        _timer = new Timer(IdleCheckTimer, null, IDLECHECK_INTERVALL, -1);
+                    }
                 }
                 return _ftpClient.Value;
             }
@@ -227,8 +230,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
             // as another check.
             lock (_timer)
             {
-                // Disconnect if the client has been idle for too long
-                lock (_lckConn)
+                // Disconnect if the client has been idle for too long; the lock is the one every
+                // operation holds, so Quit cannot close the link during an operation.
+                lock (_ftpClient)
                 {
                     try
                     {
@@ -268,10 +272,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         /// <returns></returns>
         internal bool Connect()
         {
-            // Connect locks the Lazy wrapper, the same object every FTP operation locks, so a
-            // login cannot overlap a transfer. The idle timer locks _lckConn instead.
+            // Connect locks the Lazy wrapper, the same object every FTP operation and the idle
+            // timer lock, so a login cannot overlap a transfer.
             lock (_ftpClient)
             {
+                // Counts as use, so the idle timer cannot quit before the caller's command.
+                UpdateLastUsed();
                 try
                 {
                     if (!Connected)
@@ -585,8 +591,6 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         {
             if (CheckValidPath(path))
             {
-                // Failures are logged and swallowed, so a failed delete shows no error to the
-                // caller.
                 try
                 {
                     Connect();
@@ -599,6 +603,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                 catch (Exception ex)
                 {
                     Log.Exception(ex);
+                    throw;
                 }
             }
         }
@@ -637,6 +642,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                 catch (Exception ex)
                 {
                     Log.Exception(ex);
+                    throw;
                 }
             }
             return false;

@@ -107,7 +107,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                     {
                         int length;
                         long num2 = 0L;
-                        stream2 = System.IO.File.Open(this.GetFullPath(path), FileMode.Open);
+                        stream2 = System.IO.File.Open(this.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         byte[] buffer = new byte[0xff];
                         while ((length = stream2.Read(buffer, 0, 0xff)) > 0)
                         {
