@@ -118,9 +118,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
                             }
                         }
                     }
-                    catch (Exception exception2)
+                    catch (Exception exception)
                     {
-                        Log.Exception(exception2);
+                        Log.Exception(exception);
                     }
                 }
                 this._iteration++;
@@ -133,21 +133,21 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
                         this._iteration = 0;
                         try
                         {
-                            foreach (FileChangedSubscription subscription2 in this._fileChangedLowPrioritySubscription)
+                            foreach (FileChangedSubscription subscription in this._fileChangedLowPrioritySubscription)
                             {
                                 try
                                 {
-                                    subscription2.Update();
+                                    subscription.Update();
                                 }
-                                catch (Exception exception3)
+                                catch (Exception exception)
                                 {
-                                    Log.Exception(exception3);
+                                    Log.Exception(exception);
                                 }
                             }
                         }
-                        catch (Exception exception4)
+                        catch (Exception exception)
                         {
-                            Log.Exception(exception4);
+                            Log.Exception(exception);
                         }
                     }
                 }

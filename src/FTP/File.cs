@@ -46,7 +46,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         public override Stream GetReadStream()
         {
             // Made before the checks, so it is dropped when null is returned.
-            FtpStream FtpStream = new FtpStream(_fileServices, this);
+            FtpStream ftpStream = new FtpStream(_fileServices, this);
 
             // A path ending in a separator has no file name and is treated as not readable.
             if (System.IO.Path.GetFileName(this.Path).Length == 0)
@@ -76,10 +76,10 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                 _fileServices.UpdateLastUsed();
             }
 
-            FtpStream.Write(buffer, 0, buffer.Length);
+            ftpStream.Write(buffer, 0, buffer.Length);
             // Rewinds so the caller reads from the first byte, not from the end of the copy.
-            FtpStream.Seek(0, SeekOrigin.Begin);
-            return FtpStream;
+            ftpStream.Seek(0, SeekOrigin.Begin);
+            return ftpStream;
         }
 
         public override Stream GetWriteStream()

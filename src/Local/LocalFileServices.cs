@@ -102,14 +102,14 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                 if (this.FileExists(path))
                 {
                     MemoryStream destination = new MemoryStream();
-                    FileStream stream2 = null;
+                    FileStream fileStream = null;
                     try
                     {
                         int length;
                         long num2 = 0L;
-                        stream2 = System.IO.File.Open(this.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        fileStream = System.IO.File.Open(this.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         byte[] buffer = new byte[0xff];
-                        while ((length = stream2.Read(buffer, 0, 0xff)) > 0)
+                        while ((length = fileStream.Read(buffer, 0, 0xff)) > 0)
                         {
                             num2 += length;
                             destination.Write(buffer, 0, length);
@@ -119,9 +119,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                     }
                     finally
                     {
-                        if (stream2 != null)
+                        if (fileStream != null)
                         {
-                            stream2.Close();
+                            fileStream.Close();
                         }
                     }
                     return destination;
@@ -150,14 +150,14 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
         /// </summary>
         public override ICollection<FileInfo> GetDir(string path)
         {
-            ICollection<FileInfo> destination = this.GetDirectories(path);
-            CollectionHelpers.AddRange<FileInfo>(destination, this.GetFiles(path, ""));
-            return destination;
+            ICollection<FileInfo> result = this.GetDirectories(path);
+            CollectionHelpers.AddRange<FileInfo>(result, this.GetFiles(path, ""));
+            return result;
         }
 
         public override ICollection<FileInfo> GetDirectories(string directory)
         {
-            ICollection<FileInfo> destination = new Collection<FileInfo>();
+            ICollection<FileInfo> result = new Collection<FileInfo>();
             directory = directory.Replace('\\', '/');
             string[] directories = Directory.GetDirectories(this.Root + directory);
             // The trailing slash is added after listing, so it only shapes the ".." entry, e.g.
@@ -167,13 +167,13 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                 directory = directory + '/';
             }
             // The parent entry is always first, with size 0 and DateTime.MinValue as its time.
-            destination.Add(new FileInfo(this, this.Root + directory + "..", true, 0L, DateTime.MinValue));
-            foreach (string str in directories)
+            result.Add(new FileInfo(this, this.Root + directory + "..", true, 0L, DateTime.MinValue));
+            foreach (string subdirectory in directories)
             {
-                DirectoryInfo info = new DirectoryInfo(str);
-                destination.Add(new FileInfo(this, str.Replace('\\', '/'), true, 0L, info.LastWriteTime));
+                DirectoryInfo info = new DirectoryInfo(subdirectory);
+                result.Add(new FileInfo(this, subdirectory.Replace('\\', '/'), true, 0L, info.LastWriteTime));
             }
-            return destination;
+            return result;
         }
 
         public override DRAVEVIO.Robotics.Paint.IO.FileServices.File GetFile(string path)
@@ -213,10 +213,10 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
             string[] files;
             string path = this.Root + directory;
             path = path.Replace('/', Path.DirectorySeparatorChar);
-            ICollection<FileInfo> destination = new Collection<FileInfo>();
+            ICollection<FileInfo> result = new Collection<FileInfo>();
             if (!Directory.Exists(path))
             {
-                return destination;
+                return result;
             }
             if ((searchPattern != null) && (searchPattern.Length > 0))
             {
@@ -226,12 +226,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
             {
                 files = Directory.GetFiles(path);
             }
-            foreach (string str2 in files)
+            foreach (string file in files)
             {
-                System.IO.FileInfo info = new System.IO.FileInfo(str2);
-                destination.Add(new FileInfo(this, str2.Replace('\\', '/'), false, info.Length, info.LastWriteTime));
+                System.IO.FileInfo info = new System.IO.FileInfo(file);
+                result.Add(new FileInfo(this, file.Replace('\\', '/'), false, info.Length, info.LastWriteTime));
             }
-            return destination;
+            return result;
         }
 
         /// <summary>
@@ -244,10 +244,10 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
             {
                 return;
             }
-            FileStream stream2 = null;
+            FileStream fileStream = null;
             try
             {
-                stream2 = System.IO.File.Create(this.GetFullPath(path));
+                fileStream = System.IO.File.Create(this.GetFullPath(path));
                 if (stream != null)
                 {
                     int count;
@@ -259,16 +259,16 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                     while ((count = stream.Read(buffer, 0, 0xff)) > 0)
                     {
                         num2 += count;
-                        stream2.Write(buffer, 0, count);
+                        fileStream.Write(buffer, 0, count);
                     }
-                    stream2.Flush();
+                    fileStream.Flush();
                 }
             }
             finally
             {
-                if (stream2 != null)
+                if (fileStream != null)
                 {
-                    stream2.Close();
+                    fileStream.Close();
                 }
             }
         }
