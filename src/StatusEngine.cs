@@ -14,7 +14,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
         /// <summary>
         /// Thread.Sleep takes milliseconds, so this is a 3-second pause between passes.
         /// </summary>
-        private const int _sleepTime = 0xbb8;
+        private const int _sleepTime = 3000;
         private List<FileChangedSubscription> _fileChangedLowPrioritySubscription;
         private List<FileChangedSubscription> _fileChangedSubscription;
         private FileServices _fileServices;
@@ -124,9 +124,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
                     }
                 }
                 this._iteration++;
-                // With "> 3", low-priority files are checked every fourth pass. Passes 1–3 only
-                // count, pass 4 runs them and resets, giving roughly 12 seconds between checks.
-                if (this._iteration > 3)
+                // Low-priority files are checked every fourth pass. Passes 1–3 only count, pass 4
+                // runs them and resets, giving roughly 12 seconds between checks.
+                if (this._iteration > TimesToRunBeforeLowPriority)
                 {
                     lock (this._fileChangedLowPrioritySubscription)
                     {
@@ -151,7 +151,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
                         }
                     }
                 }
-                Thread.Sleep(0xbb8);
+                Thread.Sleep(_sleepTime);
             }
         }
 

@@ -113,9 +113,9 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                         SetFTPRoot(_root);
                         _statusEngine = new StatusEngine(this);
 
-                        // Period -1 makes this a single shot; IdleCheckTimer re-arms it after each
-                        // check.
-                        _timer = new Timer(IdleCheckTimer, null, IDLECHECK_INTERVALL, -1);
+                        // An infinite period makes this a single shot; IdleCheckTimer re-arms
+                        // it after each check.
+                        _timer = new Timer(IdleCheckTimer, null, IDLECHECK_INTERVALL, Timeout.Infinite);
                     }
                 }
                 return _ftpClient.Value;
@@ -254,7 +254,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                 }
                 // Re-armed even after an exception, so idle checks keep running for the life of
                 // the object.
-                _timer.Change(IDLECHECK_INTERVALL, -1);
+                _timer.Change(IDLECHECK_INTERVALL, Timeout.Infinite);
             }
         }
 
