@@ -63,7 +63,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
         /// </summary>
         public static string ReadToEnd(Stream stream)
         {
-            using (Stream stream1 = stream)
+            using (stream)
             {
                 // Null is allowed, logged, and turned into an empty string, so callers cannot tell
                 // a missing stream from an empty file.

@@ -212,9 +212,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices
         /// <returns></returns>
         public override File CreateFile(string path)
         {
-            var file = _fileServices.CreateFile(GetIpsFullPath(path));
-
-            return file;
+            return _fileServices.CreateFile(GetIpsFullPath(path));
         }
 
         /// <summary>

@@ -496,7 +496,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         {
 
             // GetDir returns null for a null path, so this line throws for a null path.
-            ICollection<FileInfo> dir = GetDir(path).Where(x => !x.IsDirectory).ToList<FileInfo>();
+            ICollection<FileInfo> dir = GetDir(path).Where(x => !x.IsDirectory).ToList();
 
             // Null, empty and "*.*" all return every file without pattern matching.
             if (string.IsNullOrEmpty(searchPattern) || searchPattern == "*.*")
@@ -523,7 +523,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
         /// <returns></returns>
         public override ICollection<FileInfo> GetDirectories(string path)
         {
-            return GetDir(path).Where(x => x.IsDirectory).ToList<FileInfo>();
+            return GetDir(path).Where(x => x.IsDirectory).ToList();
         }
 
         /// <summary>
@@ -957,8 +957,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.FTP
                     Connect();
                     lock (_ftpClient)
                     {
-                        byte[] retval = FtpClient.Get(GetFTPFullPath(path));
-                        return retval;
+                        return FtpClient.Get(GetFTPFullPath(path));
                     }
                 }
                 catch (Exception e)

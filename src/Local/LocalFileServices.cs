@@ -106,12 +106,10 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                     try
                     {
                         int length;
-                        long num2 = 0L;
                         fileStream = System.IO.File.Open(this.GetFullPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         byte[] buffer = new byte[0xff];
                         while ((length = fileStream.Read(buffer, 0, 0xff)) > 0)
                         {
-                            num2 += length;
                             destination.Write(buffer, 0, length);
                         }
                         // Rewound so the caller reads from the first byte.
@@ -141,8 +139,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
         public override FileInfo GetDirectory(string path)
         {
             IEnumerable<FileInfo> source = this.GetDir(Path.GetDirectoryName(path));
-            Func<FileInfo, bool> predicate = x => x.IsDirectory && (x.Path == path);
-            return source.Where<FileInfo>(predicate).FirstOrDefault<FileInfo>();
+            return source.Where(x => x.IsDirectory && (x.Path == path)).FirstOrDefault();
         }
 
         /// <summary>
@@ -151,7 +148,7 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
         public override ICollection<FileInfo> GetDir(string path)
         {
             ICollection<FileInfo> result = this.GetDirectories(path);
-            CollectionHelpers.AddRange<FileInfo>(result, this.GetFiles(path, ""));
+            result.AddRange(this.GetFiles(path, ""));
             return result;
         }
 
@@ -251,14 +248,12 @@ namespace DRAVEVIO.Robotics.Paint.IO.FileServices.Local
                 if (stream != null)
                 {
                     int count;
-                    long num2 = 0L;
                     // Copies from the start whatever the caller's position, so the input stream
                     // must support seeking.
                     stream.Seek(0L, SeekOrigin.Begin);
                     byte[] buffer = new byte[0xff];
                     while ((count = stream.Read(buffer, 0, 0xff)) > 0)
                     {
-                        num2 += count;
                         fileStream.Write(buffer, 0, count);
                     }
                     fileStream.Flush();
